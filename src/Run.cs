@@ -535,4 +535,18 @@ namespace SpeedrunCU
         public long Igt;
         public int Character;
     }
+    class Job
+    {
+        public string Path;
+        public string Body;
+        public bool IsStart;
+        public bool IsSplit;
+        public bool IsFinish;
+    }
+    class Split
+    {
+        public int Depth;
+        public long Igt;
+        public long Rta;
+    }
 }
