@@ -62,8 +62,9 @@ namespace BepInEx.Bootstrap
                 Assembly a = Assembly.LoadFrom(file);
                 foreach (Type t in a.GetTypes())
                 {
+                    if (!typeof(BaseUnityPlugin).IsAssignableFrom(t)) continue;
                     BepInPlugin meta = (BepInPlugin)Attribute.GetCustomAttribute(t, typeof(BepInPlugin));
-                    if (meta == null || !typeof(BaseUnityPlugin).IsAssignableFrom(t)) continue;
+                    if (meta == null) continue;
                     PluginInfo info = new PluginInfo { Metadata = meta };
                     PluginInfos[meta.GUID] = info;
                     info.Instance = (BaseUnityPlugin)Activator.CreateInstance(t, true);

@@ -28,9 +28,13 @@ new Thread(() =>
 }) { IsBackground = true }.Start();
 
 float waitUntil = 0;
+bool screen = false;
 while (true)
 {
     MonoBehaviour.Frame();
+    // A click shows its effect in the frame after it, so "screen" prints the frame after the command.
+    if (screen) Console.WriteLine("--- screen ---\n" + string.Join("\n", GUI.Shown) + "\n--- end ---");
+    screen = false;
     Thread.Sleep(16);
     if (Time.realtimeSinceStartup < waitUntil || (!lines.IsCompleted && lines.Count == 0)) continue;
     if (!lines.TryTake(out string command)) break;
@@ -56,7 +60,7 @@ while (true)
             case "click": GUI.Click(rest); break;
             case "type": GUI.Type(rest); break;
             case "wait": waitUntil = Time.realtimeSinceStartup + float.Parse(rest, CultureInfo.InvariantCulture); break;
-            case "screen": Console.WriteLine("--- screen ---\n" + string.Join("\n", GUI.Shown) + "\n--- end ---"); break;
+            case "screen": screen = true; break;
             case "quit": return;
             case "": break;
             default: Console.WriteLine("Unknown command: " + command); break;
