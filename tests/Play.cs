@@ -28,16 +28,33 @@ namespace SpeedrunCU.Tests
             File.WriteAllText(Path.Combine(Config, "speedruncu.account"), "{\"id\":\"p1\",\"token\":\"" + token + "\",\"name\":\"" + name + "\"}");
         }
 
-        // What the game printed; each "screen" command's lines are in Screens.
-        public string Play(string server, params string[] commands)
+        // The game running, for a test that acts while it plays; Play closes its input and waits.
+        public Process Start(string server)
         {
             ProcessStartInfo start = new ProcessStartInfo("dotnet") { WorkingDirectory = Dir, RedirectStandardInput = true, RedirectStandardOutput = true };
             foreach (string a in new[] { Path.Combine(AppContext.BaseDirectory, "Host.dll"), "--server", server }) start.ArgumentList.Add(a);
-            using Process p = Process.Start(start);
-            p.StandardInput.Write(string.Join("\n", commands) + "\n");
-            p.StandardInput.Close();
-            string output = p.StandardOutput.ReadToEnd();
-            p.WaitForExit();
+            return Process.Start(start);
+        }
+
+        public static void Say(Process game, params string[] commands) { game.StandardInput.Write(string.Join("\n", commands) + "\n"); game.StandardInput.Flush(); }
+
+        // What the game printed up to the line that holds text.
+        public static string Until(Process game, string text)
+        {
+            string all = "", line;
+            while ((line = game.StandardOutput.ReadLine()) != null && !(all += line + "\n").Contains(text)) { }
+            return all;
+        }
+
+        // What the game printed; each "screen" command's lines are in Screens.
+        public string Play(string server, params string[] commands) { using Process p = Start(server); return Play(p, commands); }
+
+        public static string Play(Process game, params string[] commands)
+        {
+            Say(game, commands);
+            game.StandardInput.Close();
+            string output = game.StandardOutput.ReadToEnd();
+            game.WaitForExit();
             return output;
         }
 
