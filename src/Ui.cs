@@ -45,6 +45,7 @@ namespace SpeedrunCU
         private static float refreshAt = -1f;  // realtime to reload the board after a run is submitted
         private static string myPbs = "";       // the player's own personal bests under the board
         private static bool loadingBoard;
+        private static bool reloadBoard;   // a load was asked for while one was running
         private static string nameInput = "";
         private static string nameStatus = "";
         private static bool registering;
@@ -279,9 +280,9 @@ namespace SpeedrunCU
 
         private static void LoadBoard()
         {
-            // Only one fetch runs at a time. A request made while one is running is dropped, not
-            // queued.
-            if (loadingBoard) return;
+            // Only one fetch runs at a time. A request made while one is running starts a new
+            // fetch when it ends, so a filter changed meanwhile is what the list shows.
+            if (loadingBoard) { reloadBoard = true; return; }
             Plugin.Instance.StartCoroutine(FetchBoard());
         }
 
@@ -334,9 +335,9 @@ namespace SpeedrunCU
                 }
                 else if (me.Code == 403) myPbs = "This account is banned from the leaderboard.";
             }
-            // This is cleared only after both requests finish, so LoadBoard stays blocked until
-            // then.
+            // This is cleared only after both requests finish, so LoadBoard waits until then.
             loadingBoard = false;
+            if (reloadBoard) { reloadBoard = false; LoadBoard(); }
         }
 
         private static void BoardWindow(int id)

@@ -62,7 +62,7 @@ namespace SpeedrunCU.Tests
             using Leaderboard lb = new Leaderboard();
             string o = new Game().Play(lb.Url, "type Runner One", "click Save name", "wait 1", "key F6", "new normal 1", "wait 1", "end escape",
                 "wait 0.5", "screen", "click Refresh", "wait 0.5", "screen", "new normal 1", "end escape", "wait 0.5", "screen", "wait 2", "screen",
-                "click Dune", "wait 0.5", "screen", "click Biopod", "click Milky", "wait 0.5", "screen", "click Open website");
+                "click Refresh", "click Dune", "wait 0.5", "screen", "click Biopod", "click Milky", "wait 0.5", "screen", "click Open website");
             string[] s = Game.Screens(o);
             Assert.Contains("No runs yet. Be the first!", s[0]);
             Assert.Matches(@"#1\nRunner One\nMilky\n00:01\.\d+\n", s[1]);
@@ -70,6 +70,7 @@ namespace SpeedrunCU.Tests
             // The faster run goes to review: the board shows it only after the reload 2 s later.
             Assert.DoesNotContain("waiting to be checked", s[2]);
             Assert.Contains("1 top run(s) waiting to be checked.", s[3]);
+            // Dune is chosen while the refresh is still loading: the board reloads for Dune after it.
             Assert.Contains("No runs yet. Be the first!", s[4]);
             Assert.Contains("[*Biopod]", s[5]);
             Assert.Contains("No runs yet. Be the first!", s[5]);
