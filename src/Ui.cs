@@ -348,10 +348,10 @@ namespace SpeedrunCU
             // The settings page returns early but keeps the 22 px title strip draggable.
             if (page == 1) { SettingsPage(); GUI.DragWindow(new Rect(0, 0, 10000, 22)); return; }
             int e = GUILayout.Toolbar(ending, EndingLabels);
-            int p2 = GUILayout.Toolbar(preset, PresetLabels);
+            int p = GUILayout.Toolbar(preset, PresetLabels);
             int c = GUILayout.Toolbar(chari, CharLabels);
             // The board reloads only when one of the three filters actually changed.
-            if (e != ending || p2 != preset || c != chari) { ending = e; preset = p2; chari = c; LoadBoard(); }
+            if (e != ending || p != preset || c != chari) { ending = e; preset = p; chari = c; LoadBoard(); }
             GUILayout.Space(6);
             if (boardStatus.Length > 0) GUILayout.Label(boardStatus, small);
             foreach (var en in entries)
