@@ -197,13 +197,13 @@ namespace SpeedrunCU
             {
                 // A lower layer than the one recorded invalidates the run. Any change adds one
                 // split, even if several layers were skipped.
-                int before = w.biomeDepth;
-                if (before < Depth) Invalidate("The layer order changed in a way a normal run can't.");
-                Depth = before;
-                Split s = new Split { Depth = before, Igt = Igt, Rta = Rta };
+                int depth = w.biomeDepth;
+                if (depth < Depth) Invalidate("The layer order changed in a way a normal run can't.");
+                Depth = depth;
+                Split s = new Split { Depth = depth, Igt = Igt, Rta = Rta };
                 Splits.Add(s);
                 if (Ranked)
-                    Enqueue(new Job { Path = "/v1/run/split", Body = "{\"run\":\"@RUN@\",\"depth\":" + Net.I(before) + ",\"igt\":" + Net.I(s.Igt) + ",\"rta\":" + Net.I(s.Rta) + "}", IsSplit = true });
+                    Enqueue(new Job { Path = "/v1/run/split", Body = "{\"run\":\"@RUN@\",\"depth\":" + Net.I(depth) + ",\"igt\":" + Net.I(s.Igt) + ",\"rta\":" + Net.I(s.Rta) + "}", IsSplit = true });
             }
         }
 
