@@ -52,7 +52,7 @@ namespace SpeedrunCU
             {
                 HttpRequestMessage req = new HttpRequestMessage(new HttpMethod(method), Plugin.Server.Value + path);
                 if (body != null) req.Content = new StringContent(body, Encoding.UTF8, "application/json");
-                req.Headers.Add("X-SpeedrunCU-Version", "1.0.0");
+                req.Headers.Add("X-SpeedrunCU-Version", Plugin.Version);
                 if (token != null) req.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
                 using (HttpResponseMessage res = await client.SendAsync(req).ConfigureAwait(false))
                 {

@@ -8,9 +8,10 @@ using UnityEngine;
 
 namespace SpeedrunCU
 {
-    [BepInPlugin("speedruncu", "Speedrun CU", "1.0.0")]
+    [BepInPlugin("speedruncu", "Speedrun CU", Version)]
     public class Plugin : BaseUnityPlugin
     {
+        public const string Version = "1.0.0";   // also sent to the leaderboard, which may ask for an update
         public static Plugin Instance;
         public static ManualLogSource Log;
         public static ConfigEntry<KeyCode> BoardKey;
